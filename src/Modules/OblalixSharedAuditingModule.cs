@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace Oblalix.Shared.Auditing;
+
+public class OblalixSharedAuditingModule : AbpModule
+{
+}

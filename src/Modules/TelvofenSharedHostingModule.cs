@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace Oblalix.Shared.Hosting;
+
+public class TelvofenSharedHostingModule : AbpModule
+{
+}

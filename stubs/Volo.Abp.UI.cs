@@ -1,0 +1,15 @@
+// Stand-in for Volo.Abp.UI, which no registry here serves: the branding provider, registered by
+// Volo.Abp.Core's conventions so that a host's own provider can take its place.
+using Volo.Abp.DependencyInjection;
+
+namespace Volo.Abp.Ui.Branding;
+
+public interface IBrandingProvider
+{
+    string AppName { get; }
+}
+
+public class DefaultBrandingProvider : IBrandingProvider, ITransientDependency
+{
+    public virtual string AppName => "MyApplication";
+}
