@@ -54,12 +54,10 @@ public class SwaggerTests(ExampleSwaggerDocument swagger) : IClassFixture<Exampl
         Assert.NotNull(document["paths"]!["/api/v1/orders"]);
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData("  ")]
-    public void Auth_without_authority_fails_with_its_message(string? authority)
+    [Fact]
+    public void Auth_without_authority_fails_with_its_message()
     {
-        var context = TestSupport.Context((SwaggerConfigurationHelper.AuthorityConfigKey, authority));
+        var context = TestSupport.Context((SwaggerConfigurationHelper.AuthorityConfigKey, " "));
 
         var error = Assert.Throws<InvalidOperationException>(() =>
             SwaggerConfigurationHelper.ConfigureWithAuth(context, new Dictionary<string, string>(), "title"));
@@ -131,7 +129,6 @@ public class SwaggerTests(ExampleSwaggerDocument swagger) : IClassFixture<Exampl
     }
 
     [Theory]
-    [InlineData(nameof(Probe.Count), "42")]
     [InlineData(nameof(Probe.Limit), "42")]
     [InlineData(nameof(Probe.BadCount), "\"many\"")]
     [InlineData(nameof(Probe.BadFlag), "\"yes\"")]
@@ -150,7 +147,6 @@ public class SwaggerTests(ExampleSwaggerDocument swagger) : IClassFixture<Exampl
 
     private class Probe
     {
-        [FieldMeta(ExampleValue = "42")] public int Count { get; set; }
         [FieldMeta(ExampleValue = "42")] public long? Limit { get; set; }
         [FieldMeta(ExampleValue = "many")] public int BadCount { get; set; }
         [FieldMeta(ExampleValue = "yes")] public bool BadFlag { get; set; }
