@@ -96,7 +96,7 @@ public class TelemetryTests
     [Fact]
     public void Excluded_span_names_are_dropped_and_the_rest_kept()
     {
-        var spans = Record(("OpenTelemetry:Exporter", "Console"), ("OpenTelemetry:ExcludeSpanNames", "Probe.Poll; Probe.Ping"));
+        var spans = Record(StartProbes, null, ("OpenTelemetry:Exporter", "Console"), ("OpenTelemetry:ExcludeSpanNames", "Probe.Poll; Probe.Ping"));
 
         Assert.Equal(new[] { "Probe.Work" }, spans.Select(a => a.DisplayName));
     }
@@ -106,28 +106,22 @@ public class TelemetryTests
     {
         using var environment = TestSupport.Environment(("OTEL_TRACES_SAMPLER", "always_off"));
 
-        Assert.Empty(Record(("OpenTelemetry:Exporter", "Console")));
+        Assert.Empty(Record(StartProbes, null, ("OpenTelemetry:Exporter", "Console")));
     }
 
     [Fact]
     public void EfCore_sql_spans_are_recorded_except_event_box_polling()
     {
-        var spans = new List<Activity>();
-        var context = TestSupport.Context(("OpenTelemetry:Exporter", "Console"));
-        new TelvofenSharedHostingAspNetCoreModule().ConfigureServices(context);
-        context.Services.ConfigureOpenTelemetryTracerProvider(b => b.AddInMemoryExporter(spans));
         using var connection = new SqliteConnection("Data Source=:memory:");
         connection.Open();
-        context.Services.AddDbContext<DbContext>(o => o.UseSqlite(connection));
 
-        using (var provider = context.Services.BuildServiceProvider())
+        var spans = Record(provider =>
         {
-            provider.GetRequiredService<TracerProvider>();
             var db = provider.GetRequiredService<DbContext>().Database;
             db.ExecuteSqlRaw("CREATE TABLE Orders (Id INTEGER); CREATE TABLE EventOutbox (Id INTEGER)");
             db.ExecuteSqlRaw("SELECT Id FROM EventOutbox");
             db.ExecuteSqlRaw("SELECT Id FROM Orders");
-        }
+        }, services => services.AddDbContext<DbContext>(o => o.UseSqlite(connection)), ("OpenTelemetry:Exporter", "Console"));
 
         var statements = spans.Select(s => (string?)s.GetTagItem("db.query.text") ?? (string?)s.GetTagItem("db.statement")).ToList();
         Assert.Contains("SELECT Id FROM Orders", statements);
@@ -166,17 +160,13 @@ public class TelemetryTests
     public void Unreachable_endpoint_warnings_reach_the_log()
     {
         var log = CapturingSink.Install();
-        var context = TestSupport.Context(
-            ("OpenTelemetry:Endpoint", $"http://127.0.0.1:{TestSupport.FreePort()}"), ("OpenTelemetry:Protocol", "http/protobuf"));
-        new TelvofenSharedHostingAspNetCoreModule().ConfigureServices(context);
-        context.Services.ConfigureOpenTelemetryTracerProvider(b => b.AddSource(Probe.Name));
 
-        using (var provider = context.Services.BuildServiceProvider())
-        {
-            var tracer = provider.GetRequiredService<TracerProvider>();
-            Probe.StartActivity("Probe.Work")!.Stop();
-            tracer.ForceFlush();
-        }
+        Record(provider =>
+            {
+                StartProbes(provider);
+                provider.GetRequiredService<TracerProvider>().ForceFlush();
+            }, null,
+            ("OpenTelemetry:Endpoint", $"http://127.0.0.1:{TestSupport.FreePort()}"), ("OpenTelemetry:Protocol", "http/protobuf"));
 
         Assert.Contains(log.Messages, m => m.StartsWith("[OTLP 导出诊断]"));
     }
@@ -239,22 +229,29 @@ public class TelemetryTests
         Assert.Equal(new Dictionary<string, string> { ["a"] = "2", ["auth"] = "k=v" }, headers);
     }
 
-    /// <summary>Spans of the Probe source recorded under the module's tracing setup.</summary>
-    private static List<Activity> Record(params (string Key, string? Value)[] settings)
+    /// <summary>Spans recorded under the module's tracing setup (with the Probe source added) while run works in the container.</summary>
+    private static List<Activity> Record(
+        Action<IServiceProvider> run, Action<IServiceCollection>? addServices, params (string Key, string? Value)[] settings)
     {
         var spans = new List<Activity>();
         var context = TestSupport.Context(settings);
         new TelvofenSharedHostingAspNetCoreModule().ConfigureServices(context);
         context.Services.ConfigureOpenTelemetryTracerProvider(b => b.AddSource(Probe.Name).AddInMemoryExporter(spans));
+        addServices?.Invoke(context.Services);
         using (var provider = context.Services.BuildServiceProvider())
         {
             provider.GetRequiredService<TracerProvider>();
-            foreach (var name in new[] { "Probe.Poll.Outbox", "probe.ping", "Probe.Work" })
-            {
-                Probe.StartActivity(name)?.Stop();
-            }
+            run(provider);
         }
 
         return spans;
+    }
+
+    private static void StartProbes(IServiceProvider provider)
+    {
+        foreach (var name in new[] { "Probe.Poll.Outbox", "probe.ping", "Probe.Work" })
+        {
+            Probe.StartActivity(name)?.Stop();
+        }
     }
 }
