@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.OpenApi;
@@ -51,7 +52,7 @@ public class FieldMetaSchemaFilter : ISchemaFilter
 
         if (target == typeof(decimal) || target == typeof(double) || target == typeof(float))
         {
-            if (decimal.TryParse(raw, out var decimalValue))
+            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue))
             {
                 return JsonValue.Create(decimalValue)!;
             }

@@ -20,7 +20,7 @@ public class RequestLoggingMiddleware
 
     public async Task InvokeAsync(HttpContext context)
     {
-        _logger.LogWarning("Request URL: {Url}", context.Request.GetDisplayUrl());
+        _logger.LogWarning("Request URL: {Url}", UriHelper.BuildAbsolute(context.Request.Scheme, context.Request.Host, context.Request.PathBase, context.Request.Path));
         await _next(context);
     }
 }

@@ -140,18 +140,20 @@ public class HostingTests
     }
 
     [Fact]
-    public async Task Request_logging_writes_the_forwarded_url()
+    public async Task Request_logging_writes_the_forwarded_url_without_its_query()
     {
         var marker = Guid.NewGuid().ToString("N");
         await using (var host = TestSupport.StartExample())
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/orders?probe=" + marker);
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/orders?access_token=" + marker);
             request.Headers.Add("X-Forwarded-Proto", "https");
-            request.Headers.Add("X-Forwarded-Host", "api.example.com");
+            request.Headers.Add("X-Forwarded-Host", marker + ".example.com");
             request.Headers.Add("X-Forwarded-For", "203.0.113.9");
             (await host.CreateClient().SendAsync(request)).EnsureSuccessStatusCode();
         }
 
-        Assert.Contains("Request URL: https://api.example.com/api/v1/orders?probe=" + marker, TestSupport.ReadLogs("logs*.txt"));
+        var logs = TestSupport.ReadLogs("logs*.txt");
+        Assert.Contains($"Request URL: https://{marker}.example.com/api/v1/orders", logs);
+        Assert.DoesNotContain("access_token=" + marker, logs);
     }
 }
