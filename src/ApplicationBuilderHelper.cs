@@ -22,7 +22,6 @@ public static class ApplicationBuilderHelper
 
         await builder.AddApplicationAsync<TStartupModule>();
 
-        var app = builder.Build();
-        return app;
+        return builder.Build();
     }
 }

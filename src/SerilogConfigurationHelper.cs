@@ -40,7 +40,7 @@ public static class SerilogConfigurationHelper
             .Enrich.FromLogContext()
             .Enrich.WithProperty("Application", applicationName ?? "")
             // 把当前 Activity 的 TraceId/SpanId 灌进 Serilog LogEvent，使本地 logs.txt 里的 [TraceId] 与链路追踪一致
-            .Enrich.With(new global::Serilog.Enrichers.Span.ActivityEnricher())
+            .Enrich.With(new ActivityEnricher())
             .WriteTo.Async(c => c.File(
                 "Logs/logs.txt",
                 fileSizeLimitBytes: 1073741824,
