@@ -321,11 +321,11 @@ public static class OpenTelemetryConfigurationHelper
             // Span-name exclusions are applied inside the sampler, so matching spans are never
             // recorded, not just filtered at export.
             tracing.SetSampler(ResolveSampler(samplerSetting, ratio, excludedSpanNamePrefixes))
-                .AddAspNetCoreInstrumentation(CreateAspNetCoreInstrumentationOptions);
+                .AddAspNetCoreInstrumentation(ConfigureAspNetCoreInstrumentation);
 
             if (instrumentEfCore)
             {
-                tracing.AddEntityFrameworkCoreInstrumentation(CreateEfCoreInstrumentationOptions);
+                tracing.AddEntityFrameworkCoreInstrumentation(ConfigureEfCoreInstrumentation);
             }
 
             // OTLP and console exporters are never added together; OTLP wins.
@@ -374,7 +374,7 @@ public static class OpenTelemetryConfigurationHelper
             }
         }
 
-        void CreateAspNetCoreInstrumentationOptions(AspNetCoreTraceInstrumentationOptions options)
+        void ConfigureAspNetCoreInstrumentation(AspNetCoreTraceInstrumentationOptions options)
         {
             if (filterHealthChecks)
             {
@@ -389,7 +389,7 @@ public static class OpenTelemetryConfigurationHelper
             options.EnableRazorComponentsSupport = instrumentRazorComponents;
         }
 
-        void CreateEfCoreInstrumentationOptions(EntityFrameworkInstrumentationOptions options)
+        void ConfigureEfCoreInstrumentation(EntityFrameworkInstrumentationOptions options)
         {
             if (filterEventBoxPollingSql)
             {
